@@ -262,8 +262,13 @@ namespace KFD
 
         public override IEnumerable<Gizmo> GetGizmos()
         {
-            // Yields only the base building's gizmos.
+            // Yields the base building's gizmos, then settings, the overlay toggle and, in dev
+            // mode, the meal spawner.
             foreach (var g in base.GetGizmos()) yield return g;
+            yield return new Command_Action { defaultLabel = "KFD_GizmoSettings".Translate(), action = OpenSettings };
+            yield return new Command_Toggle { defaultLabel = "KFD_GizmoOverlay".Translate(), isActive = IsOverlayOn, toggleAction = ToggleOverlay };
+            if (Prefs.DevMode)
+                yield return new Command_Action { defaultLabel = "KFD_GizmoSpawnFoods".Translate(), action = SpawnAllFoods };
         }
 
     }
