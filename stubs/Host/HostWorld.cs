@@ -63,6 +63,16 @@ namespace KFD.Host
             return Spawn(dispenser.Map, defName, cell, count);
         }
 
+        /// <summary>Stocks the hoppers from Def=count entries, as given on the command line.</summary>
+        public static void Stock(Building_KoreanFoodDispenser dispenser, params string[] stock)
+        {
+            foreach (var entry in stock)
+            {
+                var parts = entry.Split('=');
+                Stock(dispenser, parts[0], int.Parse(parts[1]));
+            }
+        }
+
         public static Pawn Colonist(Map map, string name, IntVec3 cell, string trait = null, int degree = 0, params string[] precepts)
         {
             var pawn = (Pawn)ThingMaker.MakeThing(ThingDef.Named("Human"));

@@ -24,11 +24,7 @@ namespace KFD.Host
             var map = HostWorld.NewMap();
             map.roofGrid.SetRoof(HostWorld.DispenserCell, DefDatabase<RoofDef>.GetNamed("RoofRockThin"));
             var dispenser = HostWorld.SpawnDispenser(map);
-            foreach (var arg in args.Length > 0 ? args : new[] { "RawRice=40", "RawPotatoes=20", "Meat_Cow=30", "Meat_Megaspider=20", "Meat_Human=20", "EggChickenUnfertilized=4" })
-            {
-                var parts = arg.Split('=');
-                HostWorld.Stock(dispenser, parts[0], int.Parse(parts[1]));
-            }
+            HostWorld.Stock(dispenser, args.Length > 0 ? args : new[] { "RawRice=40", "RawPotatoes=20", "Meat_Cow=30", "Meat_Megaspider=20", "Meat_Human=20", "EggChickenUnfertilized=4" });
             Console.WriteLine($"== Dispenser at {dispenser.Position}, enabled: {string.Join(", ", dispenser.enabledRecipes)}, roof: {map.roofGrid.RoofAt(dispenser.Position)}");
             PrintStock(dispenser);
 

@@ -28,11 +28,7 @@ namespace KFD.Tests
 
         protected const string FullStock = "RawRice=40 RawPotatoes=20 Meat_Cow=30 EggChickenUnfertilized=4";
 
-        protected void Stock(string stock)
-        {
-            foreach (var part in stock.Split(' '))
-                HostWorld.Stock(dispenser, part.Split('=')[0], int.Parse(part.Split('=')[1]));
-        }
+        protected void Stock(string stock) => HostWorld.Stock(dispenser, stock.Split(' '));
 
         protected Pawn Colonist(string trait = null, int degree = 0, params string[] precepts) =>
             HostWorld.Colonist(map, "Tester" + map.listerThings.AllThings.Count, new IntVec3(map.listerThings.AllThings.Count % 20, 0, 20), trait, degree, precepts);
