@@ -5,7 +5,7 @@
  * have finished research, a product within the profile's preferability cap, and enough remaining
  * stock. Each survivor is scored from its product tier, trait and ideology adjustments, and its
  * best allowed ingredient, and the pick is random among those tied for the top score. Each step
- * appends a trace to a StringBuilder.
+ * appends a trace to a StringBuilder, which is written to the game's log.
  */
 using RimWorld;
 using System;
@@ -53,7 +53,7 @@ namespace KFD
 
         public static RecipeDef SelectBestRecipe(Pawn pawn, Building_KoreanFoodDispenser dispenser)
         {
-            // The trace only accumulates here; the method returns the recipe, not this text.
+            // The trace is written to the game's log on both ways out of the method.
             var log = new StringBuilder();
             // A null pawn still runs the pipeline, logged as "unknown" and analysed with a
             // default-constructed profile below.
@@ -119,6 +119,7 @@ namespace KFD
             if (candidates.Count == 0)
             {
                 log.AppendLine("[결과] 후보 없음 → null 반환");
+                Log.Message(log.ToString());
                 return null;
             }
 
@@ -146,6 +147,7 @@ namespace KFD
             // in topTier shares it.
             log.AppendLine($"[결과] ▶ {selected.Recipe.ProducedThingDef?.label} 선정 ({scored.First().Score}점)");
             log.AppendLine($"[KFD] ═══════════════════════════════════════");
+            Log.Message(log.ToString());
 
             return selected.Recipe;
         }

@@ -1,7 +1,8 @@
 /*
  * Stand-in for the game's interface, graphics and sound (Verse, Verse.Sound, RimWorld): nothing is
  * rendered. What a screen would hold (labels, buttons, icons, messages, sounds) is written through
- * Widgets.Output, and Widgets.Press queues a button press by its label for the next draw.
+ * Widgets.Output, and Widgets.Press queues a button press by its label for the next draw. An
+ * invisible button takes the press of the label last drawn in its rect.
  */
 using System;
 using System.Collections.Generic;
@@ -32,6 +33,7 @@ namespace Verse
     {
         public static Action<string> Output = Console.WriteLine;
         private static readonly List<string> pressed = new List<string>();
+        private static readonly Dictionary<Rect, string> labelIn = new Dictionary<Rect, string>();
         public static readonly Texture2D CheckboxOffTex = new Texture2D { name = "CheckboxOff" };
 
         /// <summary>The next button drawn with this label (or image name) reports a click.</summary>
@@ -39,7 +41,11 @@ namespace Verse
 
         private static bool TakePress(string label) => pressed.Remove(label);
 
-        public static void Label(Rect rect, string label) => Output($"[label] {label}");
+        public static void Label(Rect rect, string label)
+        {
+            labelIn[rect] = label;
+            Output($"[label] {label}");
+        }
 
         public static bool ButtonText(Rect rect, string label)
         {
@@ -49,7 +55,7 @@ namespace Verse
         }
 
         public static bool ButtonImage(Rect rect, Texture2D tex) => TakePress(tex.name);
-        public static bool ButtonInvisible(Rect rect) => false;
+        public static bool ButtonInvisible(Rect rect) => labelIn.TryGetValue(rect, out var label) && TakePress(label);
 
         /// <summary>Looks the def's texture up, as drawing its icon would.</summary>
         public static void ThingIcon(Rect rect, ThingDef thingDef, ThingDef stuffDef = null, ThingStyleDef thingStyleDef = null)
@@ -71,7 +77,10 @@ namespace Verse
         public static void DrawHighlightIfMouseover(Rect rect) { }
     }
 
-    public static class TooltipHandler { public static void TipRegion(Rect rect, Func<string> textGetter, int uniqueId) { } }
+    public static class TooltipHandler
+    {
+        public static void TipRegion(Rect rect, Func<string> textGetter, int uniqueId) => Widgets.Output($"[tooltip] {textGetter()}");
+    }
 
     public abstract class Window
     {

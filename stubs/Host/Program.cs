@@ -2,10 +2,12 @@
  * Stand-in for the game: the one short run that does the host's part. It loads the mod, builds a
  * map with a powered dispenser, hoppers stocked from the command line (Def=count ...) and
  * colonists of different diets, feeds each colonist through the game's food job giver, then draws
- * the menu tab, opens the settings window through the building's gizmo, toggles the overlay, saves
- * and loads the building, spawns all dishes in dev mode and despawns the building.
+ * the menu tab, opens the settings window through the building's gizmo and chooses its tabs,
+ * toggles the overlay, saves and loads the building, spawns all dishes in dev mode and despawns
+ * the building.
  */
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using RimWorld;
 using Verse;
@@ -60,10 +62,12 @@ namespace KFD.Host
                 Find.WindowStack.WindowStackOnGUI();
                 Console.WriteLine($"Enabled after {button}: {string.Join(", ", dispenser.enabledRecipes)}");
             }
+            DrawSettings("KFD_TabFine", true);
             var menu = Find.WindowStack.WindowOfType<FloatMenu>();
             Console.WriteLine($"External menu: {string.Join(", ", menu.options.Select(o => o.Label))}; choosing {menu.options[0].Label}");
             menu.options[0].Chosen();
             Console.WriteLine($"Enabled after: {string.Join(", ", dispenser.enabledRecipes)}");
+            DrawSettings("KFD_TabExternal", false);
 
             var overlay = gizmos.OfType<Command_Toggle>().Single();
             Console.WriteLine($"== Overlay {overlay.isActive()}, roof {map.roofGrid.RoofAt(dispenser.Position)}; toggling");
@@ -99,6 +103,19 @@ namespace KFD.Host
             Console.WriteLine($"  job ended {end}; meal in inventory: {meal?.Label ?? "none"}, ingredients: {string.Join(", ", meal?.TryGetComp<CompIngredients>().ingredients.Select(d => d.defName) ?? new string[0])}");
             Console.WriteLine($"  queued: {(meal != null && pawn.jobs.jobQueue.Count > 0 ? pawn.jobs.jobQueue[0].ToString() : "nothing")}");
             PrintStock((Building_KoreanFoodDispenser)job.targetA.Thing);
+        }
+
+        /// <summary>Draws the settings window, pressing the tab first if asked, and prints the dishes its grid holds.</summary>
+        private static void DrawSettings(string tabKey, bool press)
+        {
+            if (press) Widgets.Press(tabKey.Translate());
+            var screen = new List<string>();
+            Widgets.Output = line => { screen.Add(line); Console.WriteLine(line); };
+            Find.WindowStack.WindowStackOnGUI();
+            Widgets.Output = Console.WriteLine;
+            var grid = DefDatabase<RecipeDef>.AllDefsListForReading.Select(r => r.ProducedThingDef?.label ?? r.label)
+                .Where(label => screen.Any(line => line.StartsWith($"[tooltip] {label}\n")));
+            Console.WriteLine($"Grid under {tabKey.Translate()}: {string.Join(", ", grid)}");
         }
 
         private static string DietOf(Pawn pawn) =>

@@ -74,7 +74,12 @@ namespace KFD.Tests
         public void DishSelectionFollowsEachDiet()
         {
             Stock(FullStock + " Meat_Human=20");
-            Assert.Equal("KFD_CookBulgogi", Pick(Colonist()));
+            var (stdout, trace) = (System.Console.Out, new System.IO.StringWriter());
+            System.Console.SetOut(trace);
+            try { Assert.Equal("KFD_CookBulgogi", Pick(Colonist())); }
+            finally { System.Console.SetOut(stdout); }
+            Assert.Contains("[Step 5]", trace.ToString());
+            Assert.Contains("▶ bulgogi", trace.ToString());
             Assert.Equal("KFD_CookJapchae", Pick(Colonist(null, 0, "Vegetarian_Required")));
             var cannibal = Colonist("Cannibal");
             Assert.Equal(JobCondition.Succeeded, HostWorld.RunJob(cannibal, HostWorld.FoodJob(cannibal)));
@@ -103,6 +108,11 @@ namespace KFD.Tests
                 Widgets.Press("Add");
                 Find.WindowStack.WindowStackOnGUI();
                 Assert.Equal(4, dispenser.enabledRecipes.Count);
+                Widgets.Press("Fine");
+                screen.Clear();
+                Find.WindowStack.WindowStackOnGUI();
+                Assert.Contains(screen, l => l.StartsWith("[tooltip] bulgogi\n"));
+                Assert.DoesNotContain(screen, l => l.StartsWith("[tooltip] gyeran-bap\n"));
                 Widgets.Press("Add other recipe...");
                 Find.WindowStack.WindowStackOnGUI();
                 Find.WindowStack.WindowOfType<FloatMenu>().options.Single(o => o.Label == "Simple meal").Chosen();
