@@ -139,12 +139,13 @@ namespace KFD
 
         /// <summary>
         /// Wraps greedily, with each item taking 20 + text width + 10 against a limit of cardWidth
-        /// minus 42. For a 384 card the limit is 342, so items of 130, 150 and 140 need two lines:
-        /// 280 fits, but 420 overflows. An empty ingredient list still counts as one line.
+        /// minus 12, the width DrawRecipeCard wraps at. For a 384 card the limit is 372, so items of
+        /// 130, 150 and 140 need two lines: 280 fits, but 420 overflows. An empty ingredient list
+        /// still counts as one line.
         /// </summary>
         private int CalcIngredientLines(RecipeDef recipe, float cardWidth)
         {
-            float cardInner = cardWidth - 38f - 4f;
+            float cardInner = cardWidth - CARD_PADDING * 2f;
             float lineWidth = 0f;
             int lines = 1;
 

@@ -1,8 +1,8 @@
 /*
  * Picks the hopper items a dispenser would consume for one recipe and eater. It gathers
  * nutrition-giving items on hopper cells next to the dispenser. For each ingredient it filters
- * those items, checks that their total is enough, and takes stacks in order of the eater's meat
- * preferences. A null result means at least one ingredient is short.
+ * those items, checks that what earlier ingredients left of them is enough, and takes stacks in
+ * order of the eater's meat preferences. A null result means at least one ingredient is short.
  */
 using System;
 using System.Collections.Generic;
@@ -19,6 +19,9 @@ namespace KFD
             List<(Thing, int)> result = new List<(Thing, int)>();
             List<Thing> hopperThings = GetHopperThings(dispenser);
             KFDPawnProfile profile = KFDPawnAnalyzer.Analyze(eater);
+            // What earlier ingredients already took from each stack, so no stack is promised twice.
+            Dictionary<Thing, int> taken = new Dictionary<Thing, int>();
+            int Left(Thing t) => t.stackCount - (taken.TryGetValue(t, out int n) ? n : 0);
 
             foreach (IngredientCount req in recipe.ingredients)
             {
@@ -28,7 +31,7 @@ namespace KFD
                     .Where(t => req.filter.Allows(t.def))
                     .ToList();
 
-                if (avail.Sum(t => t.stackCount) < needed)
+                if (avail.Sum(Left) < needed)
                     return null;
 
                 // Non-cannibals score human meat at -500, and insect meat scores -150 unless it is
@@ -39,8 +42,10 @@ namespace KFD
                 foreach (Thing t in avail)
                 {
                     if (remaining <= 0) break;
-                    int take = Math.Min(remaining, t.stackCount);
+                    int take = Math.Min(remaining, Left(t));
+                    if (take <= 0) continue;
                     result.Add((t, take));
+                    taken[t] = (taken.TryGetValue(t, out int n) ? n : 0) + take;
                     remaining -= take;
                 }
             }

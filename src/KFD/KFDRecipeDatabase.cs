@@ -497,27 +497,37 @@ namespace KFD
         public static bool CanMakeWith(RecipeDef recipe, Dictionary<ThingDef, int> stock)
         {
             // For each ingredient slot, counts of every stock def its filter accepts are summed
-            // and compared with GetBaseCount. The same stock is counted again for every slot that
-            // accepts it, so two slots each needing 10 meat pass with 12 meat in stock.
+            // and compared with GetBaseCount. What a slot needs is taken from the stock left by
+            // earlier slots, so two slots each needing 10 meat fail with 12 meat in stock.
+            var left = new Dictionary<ThingDef, int>(stock);
             foreach (IngredientCount req in recipe.ingredients)
             {
-                int available = stock
-                    .Where(kv => req.filter.Allows(kv.Key))
-                    .Sum(kv => kv.Value);
-                if (available < req.GetBaseCount()) return false;
+                if (!TakeFromStock(req, left)) return false;
             }
             return true;
+        }
+
+        private static bool TakeFromStock(IngredientCount req, Dictionary<ThingDef, int> left)
+        {
+            int needed = (int)Math.Ceiling(req.GetBaseCount());
+            foreach (ThingDef def in left.Keys.Where(d => req.filter.Allows(d)).ToList())
+            {
+                int take = Math.Min(needed, left[def]);
+                left[def] -= take;
+                needed -= take;
+            }
+            return needed <= 0;
         }
 
         public static Dictionary<IngredientCount, bool> GetIngredientStatus(
             RecipeDef recipe, Dictionary<ThingDef, int> stock)
         {
-            // Builds a per-slot result with the same summing rule as CanMakeWith. Keys are the
+            // Builds a per-slot result with the same taking rule as CanMakeWith. Keys are the
             // recipe's IngredientCount objects.
+            var left = new Dictionary<ThingDef, int>(stock);
             return recipe.ingredients.ToDictionary(
                 req => req,
-                req => stock.Where(kv => req.filter.Allows(kv.Key)).Sum(kv => kv.Value)
-                       >= req.GetBaseCount());
+                req => TakeFromStock(req, left));
         }
 
         // ---- 호퍼 재고 ----

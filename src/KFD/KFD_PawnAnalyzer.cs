@@ -44,8 +44,8 @@ namespace KFD
         public bool EffectiveVegetarian => EffectiveMeatBanned && EggAllowed;
         public bool EffectiveVegan      => EffectiveMeatBanned && !EggAllowed;
         /// <summary>
-        /// Lavish food is out for any ascetic degree of 1 or more, or when the best food the policy
-        /// allows ranks below MealLavish.
+        /// Lavish food is out for any ascetic pawn (level 1 or more, even at trait degree 0), or when
+        /// the best food the policy allows ranks below MealLavish.
         /// </summary>
         public bool EffectiveLavishBanned =>
             LavishProhibitedByIdeology ||
@@ -75,7 +75,7 @@ namespace KFD
             if (traits == null) return;
 
             if (traits.HasTrait(TraitDefOf.Ascetic))
-                p.AsceticLevel = traits.GetTrait(TraitDefOf.Ascetic).Degree;
+                p.AsceticLevel = System.Math.Max(1, traits.GetTrait(TraitDefOf.Ascetic).Degree);
 
             // Looked up by name; if that def is not loaded, the lookup returns null and the flag
             // stays false.

@@ -54,6 +54,12 @@ namespace KFD.Tests
         [Fact]
         public void HoppersGiveInsectAndHumanMeatOnlyToThoseWhoWantIt()
         {
+            // A stack taken by one ingredient is not promised again to the next.
+            Stock("RawRice=7 RawPotatoes=3");
+            var first = Colonist();
+            HostWorld.RunJob(first, HostWorld.FoodJob(first));
+            Assert.Equal((0, 0), (StockOf("RawRice"), StockOf("RawPotatoes")));
+
             Stock("RawRice=40 Meat_Cow=8 Meat_Megaspider=8 Meat_Human=8");
             var plain = Colonist();
             HostWorld.RunJob(plain, HostWorld.FoodJob(plain));
@@ -69,6 +75,7 @@ namespace KFD.Tests
         {
             Stock(FullStock);
             Assert.Equal(0, KFDRecipeDatabase.GetPreferabilityTier(KFDRecipeDatabase.SelectBestRecipe(Colonist("Ascetic", 2), dispenser)));
+            Assert.True(KFDPawnAnalyzer.Analyze(Colonist("Ascetic")).EffectiveLavishBanned);
             var simpleOnly = Colonist();
             simpleOnly.foodRestriction.CurrentFoodPolicy = new FoodPolicy { filter = new ThingFilter { thingDefs = { ThingDef.Named("RawRice"), ThingDef.Named("MealSimple") } } };
             Assert.Equal("KFD_CookBibimbap", Pick(simpleOnly));
@@ -77,6 +84,9 @@ namespace KFD.Tests
         [Fact]
         public void UnfinishedResearchOrShortStockDropsADish()
         {
+            // Rice counts for bibimbap's rice or its plant food, not both.
+            Stock("RawRice=5");
+            Assert.Null(Pick(Colonist()));
             Stock("RawRice=40 RawPotatoes=20 Meat_Cow=12");
             dispenser.enabledRecipes.Add(DefDatabase<RecipeDef>.GetNamed("KFD_CookGalbijjim"));
             Assert.Equal("KFD_CookBulgogi", Pick(Colonist("Gourmand")));
