@@ -19,9 +19,8 @@ namespace KFD
             List<(Thing, int)> result = new List<(Thing, int)>();
             List<Thing> hopperThings = GetHopperThings(dispenser);
             KFDPawnProfile profile = KFDPawnAnalyzer.Analyze(eater);
-            // What earlier ingredients already took from each stack, so no stack is promised twice.
-            Dictionary<Thing, int> taken = new Dictionary<Thing, int>();
-            int Left(Thing t) => t.stackCount - (taken.TryGetValue(t, out int n) ? n : 0);
+            // What earlier ingredients left of each stack, so no stack is promised twice.
+            Dictionary<Thing, int> left = hopperThings.ToDictionary(t => t, t => t.stackCount);
 
             foreach (IngredientCount req in recipe.ingredients)
             {
@@ -31,7 +30,7 @@ namespace KFD
                     .Where(t => req.filter.Allows(t.def))
                     .ToList();
 
-                if (avail.Sum(Left) < needed)
+                if (avail.Sum(t => left[t]) < needed)
                     return null;
 
                 // Non-cannibals score human meat at -500, and insect meat scores -150 unless it is
@@ -42,10 +41,10 @@ namespace KFD
                 foreach (Thing t in avail)
                 {
                     if (remaining <= 0) break;
-                    int take = Math.Min(remaining, Left(t));
+                    int take = Math.Min(remaining, left[t]);
                     if (take <= 0) continue;
                     result.Add((t, take));
-                    taken[t] = (taken.TryGetValue(t, out int n) ? n : 0) + take;
+                    left[t] -= take;
                     remaining -= take;
                 }
             }
