@@ -119,13 +119,13 @@ namespace KFD
             def.building.soundDispense.PlayOneShot(new TargetInfo(Position, Map));
 
             Thing produced = ThingMaker.MakeThing(recipe.ProducedThingDef);
-            var cCompIngredients = produced.TryGetComp<CompIngredients>();
+            var compIngredients = produced.TryGetComp<CompIngredients>();
             // A meal def without an ingredients comp records no ingredients.
-            if (cCompIngredients != null)
+            if (compIngredients != null)
             {
-                foreach (var fff in ingredientDefs)
+                foreach (var ingredientDef in ingredientDefs)
                 {
-                    cCompIngredients.RegisterIngredient(fff);
+                    compIngredients.RegisterIngredient(ingredientDef);
                 }
             }
             return produced;
