@@ -51,9 +51,7 @@ public static class Patch_FoodUtility_BestFoodSourceOnMap
                 return false;
 
             // 한국 식사가 실제로 나올 수 있는지 확인
-            var recipeCount = KFDRecipeDatabase.SelectBestRecipe(eater, d);
-            if (recipeCount == null) return false;
-            return true;
+            return KFDRecipeDatabase.SelectBestRecipe(eater, d) != null;
         };
 
         // Only things of the dispenser def are searched; 9999 puts no practical limit on distance.

@@ -44,7 +44,7 @@ namespace KFD
         /// no such meal exists.
         /// </summary>
         public static ThingDef FallbackMeal =>
-            AllKFDMeals.OrderBy(td => (int)td.ingestible.preferability).FirstOrDefault()
+            AllKFDMeals.OrderBy(td => td.ingestible.preferability).FirstOrDefault()
             ?? ThingDefOf.MealNutrientPaste;
 
         // ================================================================
